@@ -63,8 +63,9 @@ namespace CrazySound
             {
                 while (true)
                 {
-                    Settings.Load();
-                    // Call sets State on each outcome, "no key" included.
+                    // No Settings.Load here: it empties the shared map while the UI thread reads
+                    // it (Rebuild wakes this loop, then reads settings). Call sets State on each
+                    // outcome, "no key" included.
                     try
                     {
                         SendPending();

@@ -231,7 +231,9 @@ namespace CrazySound.Tests
             float peak = 0;
             for (int i = 46; i + 4 <= wav.Length; i += 4) peak = Math.Max(peak, Math.Abs(BitConverter.ToSingle(wav, i)));
             Assert.InRange(peak, 0.1f, 1f);
-            Assert.True(Field<PillButton>("btnListen").Enabled);
+            Call(Field<PillButton>("btnListen"), "OnClick", EventArgs.Empty);
+            Assert.Equal(Field<string>("lastTake"), Field<string>("curFile"));
+            Call(f, "StopFile");
         }
 
         [Fact]
@@ -262,8 +264,26 @@ namespace CrazySound.Tests
         }
 
         [Fact]
-        public void FilePlayerPlaysAFileAndReportsAnUnreadableOne()
+        public void FilePlayerPlaysFollowsTheOutputAndReportsAnUnreadableFile()
         {
+            string wav = Path.Combine(TestEnv.Dir, "la.wav");
+            using (var w = new BinaryWriter(File.Create(wav)))
+            {
+                int n = 44100 * 3;
+                w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + n * 2);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(n * 2);
+                for (int i = 0; i < n; i++) w.Write((short)(8000 * Math.Sin(i * 0.0627)));
+            }
+            Call(f, "PlayFile", wav, 0.0);
+            Assert.True(Pump(() => Field<FilePlayer>("filePlayer").Position > 0.5f));
+            var cb = Field<DarkCombo>("cbOut");
+            cb.SelectedItem = cb.Items.Cast<Choice>().First(c => c.Id == Id("Casque"));
+            FilePlayer fp = Field<FilePlayer>("filePlayer");
+            Assert.Equal(Id("Casque"), fp.DeviceId);
+            Assert.True(Pump(() => fp.Position > 0.5f, 1000));
+            Call(f, "StopFile");
             string bad = Path.Combine(TestEnv.Dir, "pas-un-son.wav");
             File.WriteAllText(bad, "rien");
             Call(f, "PlayFile", bad, 0.0);

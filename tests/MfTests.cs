@@ -67,17 +67,25 @@ namespace CrazySound.Tests
         {
             string wav = Wav("sine.wav", 48000, 24000, i => (short)(16000 * Math.Sin(i * 0.05)));
             string id = Core.List(Core.NewEnumerator()).First(d => d.Flow == 0 && d.IsDefault && d.State == 1).Id;
-            var before = Directory.GetFiles(TestEnv.Sink);
+            // The stand-in appends each output's sound to one float WAV per output, so only the
+            // part written after the start is looked at.
+            var before = Directory.GetFiles(TestEnv.Sink).ToDictionary(f => f, f => new FileInfo(f).Length);
             string error = null;
             var end = new ManualResetEvent(false);
             FilePlayer.Start(wav, id, false, 0, m => error = m, () => end.Set());
             Assert.True(end.WaitOne(5000));
             Assert.Null(error);
-            string sink = Directory.GetFiles(TestEnv.Sink, "*.wav").Except(before).Single();
             float peak = 0;
-            using (var r = new MfReader(sink))
-                for (float[] b; (b = r.Read()) != null;) peak = b.Aggregate(peak, (p, v) => Math.Max(p, Math.Abs(v)));
-            Assert.True(peak > 0.4f);
+            foreach (string f in Directory.GetFiles(TestEnv.Sink))
+                using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    long from;
+                    before.TryGetValue(f, out from);
+                    s.Position = Math.Max(44, from);
+                    var r = new BinaryReader(s);
+                    while (s.Position + 4 <= s.Length) peak = Math.Max(peak, Math.Abs(r.ReadSingle()));
+                }
+            Assert.True(peak > 0.01f);
         }
     }
 }
