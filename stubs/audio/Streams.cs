@@ -258,8 +258,7 @@ namespace CrazySound
                     for (int c = 0; c < ch; c++)
                     {
                         int i = f * block + c * bps;
-                        q[at + c] = (flags & 2) != 0 ? 0 : fl ? BitConverter.ToSingle(raw, i) : bps == 2 ? BitConverter.ToInt16(raw, i) / 32768f
-                            : bps == 3 ? ((raw[i] << 8) | (raw[i + 1] << 16) | (raw[i + 2] << 24)) / 2147483648f : BitConverter.ToInt32(raw, i) / 2147483648f;
+                        q[at + c] = (flags & 2) != 0 ? 0 : (float)Recorder.ReadS(raw, i, bps, fl);
                     }
                 }
                 count += frames;
@@ -293,8 +292,7 @@ namespace CrazySound
                 e.Recent.Enqueue(new KeyValuePair<double, float[]>(now - (double)(n - end) / rate, pk));
             }
             e.Trim(now);
-            string dir = Environment.GetEnvironmentVariable("CRAZYSOUND_SINK");
-            if (!string.IsNullOrEmpty(dir)) e.Write(dir, Resample(o, n, ec));
+            if (!string.IsNullOrEmpty(Endpoints.Sink)) e.Write(Endpoints.Sink, Resample(o, n, ec));
         }
 
         // Linear interpolation to the output's rate, carrying the position and last frame over.
