@@ -50,7 +50,7 @@ namespace CrazySound
         HSlider masterVol;
         FilePlayer filePlayer;
         string curFile;
-        string lastTake;
+        string lastTake, takeSub;
         double curDur;
         Recorder recorder;
         bool filling;
@@ -419,6 +419,7 @@ namespace CrazySound
                 if (muted) bRec.SetSub("entrée coupée (MUTE) : l'enregistrement serait silencieux");
                 else if (lastTake == null)
                     bRec.SetSub(chkMeterIn.Checked ? "réglage du gain : viser -12 dB sans allumer CLIP" : "niveau : activer « Mesurer les entrées »");
+                else bRec.SetSub(takeSub);
             }
             // Master
             DeviceView m2 = MasterRow();
@@ -548,7 +549,8 @@ namespace CrazySound
                     {
                         lastTake = path;
                         btnListen.Enabled = true;
-                        bRec.SetSub(Path.GetFileName(path) + "  (" + Fmt(ref0.Seconds) + ")");
+                        takeSub = Path.GetFileName(path) + "  (" + Fmt(ref0.Seconds) + ")";
+                        bRec.SetSub(takeSub);
                         SetStatus("Enregistré" + how + " : " + path + "   ·   Lire pour vérifier", false);
                     }
                 }));
@@ -860,8 +862,8 @@ namespace CrazySound
             StopPlay(d.Id);
             TonePlayer pl = null;
             pl = TonePlayer.Start(d.Id, mode, loop,
-                (err) => BeginInvoke(new Action(() => SetStatus("Test impossible sur " + d.Display + " : " + err, true))),
-                () => BeginInvoke(new Action(() =>
+                (err) => UI(() => SetStatus("Test impossible sur " + d.Display + " : " + err, true)),
+                () => UI(() =>
                 {
                     TonePlayer cur;
                     // Cleanup happens only if this player is still registered for the device. A
@@ -871,7 +873,7 @@ namespace CrazySound
                         players.Remove(d.Id);
                         MarkPlaying(d.Id, null);
                     }
-                })));
+                }));
             players[d.Id] = pl;
             MarkPlaying(d.Id, mode);
             SetStatus(mode == "music" ? "Musique en boucle sur " + d.Display + " : Grieg, Dans l'antre du roi de la montagne (accélère à chaque tour)"
@@ -1065,7 +1067,6 @@ namespace CrazySound
                 tx("Activer ce périphérique", "enable");
 
             // Balance
-            m.Items.Add(new ToolStripSeparator());
             if (d.State == DEVICE_STATE_ACTIVE && row.CanPan)
             {
                 m.Items.Add(new ToolStripSeparator());

@@ -48,32 +48,37 @@ namespace CrazySound
             lock (lk)
                 if (!started) { Check(MFStartup(0x00020070, 0), "Media Foundation indisponible"); started = true; }
             Check(MFCreateSourceReaderFromURL(path, IntPtr.Zero, out r), "fichier illisible");
-            // Every stream is deselected first so that only the first audio stream is decoded and
-            // no other stream's samples pile up in the reader.
-            r.SetStreamSelection(ALL_STREAMS, 0);
-            Check(r.SetStreamSelection(FIRST_AUDIO, 1), "aucune piste audio");
-            IMFMediaType t;
-            Check(MFCreateMediaType(out t), "MFCreateMediaType");
+            // A reader that fails a later check is released here, since no caller gets it to dispose.
             try
             {
-                t.SetGUID(ref MT_MAJOR, ref AUDIO);
-                t.SetGUID(ref MT_SUB, ref FLOAT);
-                // Asking for float output makes the reader decode any supported format into
-                // interleaved 32-bit floats, which is what Read copies out.
-                Check(r.SetCurrentMediaType(FIRST_AUDIO, IntPtr.Zero, t), "décodage non pris en charge");
+                // Every stream is deselected first so that only the first audio stream is decoded and
+                // no other stream's samples pile up in the reader.
+                r.SetStreamSelection(ALL_STREAMS, 0);
+                Check(r.SetStreamSelection(FIRST_AUDIO, 1), "aucune piste audio");
+                IMFMediaType t;
+                Check(MFCreateMediaType(out t), "MFCreateMediaType");
+                try
+                {
+                    t.SetGUID(ref MT_MAJOR, ref AUDIO);
+                    t.SetGUID(ref MT_SUB, ref FLOAT);
+                    // Asking for float output makes the reader decode any supported format into
+                    // interleaved 32-bit floats, which is what Read copies out.
+                    Check(r.SetCurrentMediaType(FIRST_AUDIO, IntPtr.Zero, t), "décodage non pris en charge");
+                }
+                finally { Core.Release(t); }
+                IMFMediaType cur;
+                Check(r.GetCurrentMediaType(FIRST_AUDIO, out cur), "format");
+                cur.GetUINT32(ref CHANNELS, out Channels);
+                cur.GetUINT32(ref RATE, out Rate);
+                Core.Release(cur);
+                if (Channels <= 0 || Rate <= 0) throw new Exception("format audio inconnu");
+                PROPVARIANT pv;
+                // Duration comes in 100 ns units, so 1e7 converts it to seconds: 1,800,000,000 becomes
+                // 180 s. If the attribute is missing or has another type, Duration stays 0.
+                if (r.GetPresentationAttribute(MEDIASOURCE, ref DURATION, out pv) == 0 && pv.vt == 21)
+                    Duration = pv.p.ToInt64() / 1e7;
             }
-            finally { Core.Release(t); }
-            IMFMediaType cur;
-            Check(r.GetCurrentMediaType(FIRST_AUDIO, out cur), "format");
-            cur.GetUINT32(ref CHANNELS, out Channels);
-            cur.GetUINT32(ref RATE, out Rate);
-            Core.Release(cur);
-            if (Channels <= 0 || Rate <= 0) throw new Exception("format audio inconnu");
-            PROPVARIANT pv;
-            // Duration comes in 100 ns units, so 1e7 converts it to seconds: 1,800,000,000 becomes
-            // 180 s. If the attribute is missing or has another type, Duration stays 0.
-            if (r.GetPresentationAttribute(MEDIASOURCE, ref DURATION, out pv) == 0 && pv.vt == 21)
-                Duration = pv.p.ToInt64() / 1e7;
+            catch { Dispose(); throw; }
         }
 
         // Bloc suivant (floats entrelacés), ou null en fin de fichier.
@@ -248,8 +253,9 @@ namespace CrazySound
                                 if (cur == null)
                                 {
                                     // With Loop set, end of file rewinds and keeps filling the
-                                    // same buffer, so there is no gap between passes.
-                                    if (Loop) { reader.Seek(0); outSent = 0; continue; }
+                                    // same buffer, so there is no gap between passes. A file that
+                                    // gave no frame since the last rewind ends instead.
+                                    if (Loop && (w > 0 || outSent > 0)) { reader.Seek(0); outSent = 0; continue; }
                                     eof = true;
                                     break;
                                 }

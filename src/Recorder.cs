@@ -92,6 +92,9 @@ namespace CrazySound
             try
             {
                 Check(en.GetDevice(DeviceId, out d));
+                // An output is recorded through its loopback stream (AUDCLNT_STREAMFLAGS_LOOPBACK).
+                int flow;
+                Check(((IMMEndpoint)d).GetDataFlow(out flow));
                 object o;
                 Guid g = Core.IID_AudioClient;
                 Check(d.Activate(ref g, 0x17, IntPtr.Zero, out o));
@@ -138,7 +141,7 @@ namespace CrazySound
                     BitConverter.GetBytes((short)32).CopyTo(hdr, 14);
                 }
                 // Capture uses a 1 s buffer (10,000,000 × 100 ns), so the 10 ms polling has slack.
-                int hr = client.Initialize(0, 0, 10000000, 0, mx, IntPtr.Zero);
+                int hr = client.Initialize(0, flow == EData.Render ? 0x20000 : 0, 10000000, 0, mx, IntPtr.Zero);
                 Marshal.FreeCoTaskMem(mx);
                 Check(hr);
                 Guid g2 = Core.IID_CaptureClient;

@@ -13,14 +13,15 @@ namespace CrazySound
         static Dictionary<string, string> map = new Dictionary<string, string>();
 
         /// <summary>
-        /// Any read error leaves the map empty or partly filled, and defaults then apply.
+        /// Any read error leaves the map empty or partly filled, defaults then apply, and the
+        /// result is false.
         /// </summary>
-        public static void Load()
+        public static bool Load()
         {
             map.Clear();
             try
             {
-                if (!System.IO.File.Exists(File)) return;
+                if (!System.IO.File.Exists(File)) return true;
                 foreach (string ln in System.IO.File.ReadAllLines(File, Encoding.UTF8))
                 {
                     int i = ln.IndexOf('=');
@@ -29,15 +30,17 @@ namespace CrazySound
                     if (i > 0) map[ln.Substring(0, i).Trim()] = ln.Substring(i + 1).Trim();
                 }
             }
-            catch { }
+            catch { return false; }
+            return true;
         }
         public static string Get(string k, string def) { string v; return map.TryGetValue(k, out v) ? v : def; }
         public static void Set(string k, string v)
         {
             // Reloads first so keys written elsewhere since the last load are not lost when the
-            // whole file is rewritten.
-            Load();
+            // whole file is rewritten; a file that can't be read is not rewritten.
+            bool read = Load();
             map[k] = v;
+            if (!read) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(File));

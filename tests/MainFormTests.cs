@@ -234,6 +234,14 @@ namespace CrazySound.Tests
             Call(Field<PillButton>("btnListen"), "OnClick", EventArgs.Empty);
             Assert.Equal(Field<string>("lastTake"), Field<string>("curFile"));
             Call(f, "StopFile");
+            // The loopback of an output records what it plays.
+            Cmd("Haut-parleurs", "test");
+            Recorder lb = Recorder.Start(Id("Haut-parleurs"), Path.Combine(TestEnv.Dir, "boucle.wav"), null, null, null);
+            Pump(() => false, 600);
+            lb.Stop(); lb.Join(2000);
+            Cmd("Haut-parleurs", "stop");
+            Assert.True(lb.Ok);
+            Assert.InRange(lb.TakePeak(), 0.05f, 1f);
         }
 
         [Fact]

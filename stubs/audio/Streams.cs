@@ -91,17 +91,18 @@ namespace CrazySound
 
     // A shared-mode stream. Render: frames queued by ReleaseBuffer play at the stream's rate from
     // Start, worked out whenever the stream or the output's meter is queried. Capture: the
-    // input's tone, in 10 ms packets, in the mix format.
+    // input's tone, in 10 ms packets, in the mix format; an output's loopback: what it plays.
     class AudioClient : IAudioClient, IAudioRenderClient, IAudioCaptureClient
     {
         const int NotInit = unchecked((int)0x88890001), AlreadyInit = unchecked((int)0x88890002), NotStopped = unchecked((int)0x88890005),
             TooLarge = unchecked((int)0x88890006), BadFormat = unchecked((int)0x88890008), Empty = 0x08890001;
         readonly Endpoint e;
         int ch, rate, block, bits, size, packet;
-        bool fl, init, started, gap;
+        bool fl, init, started, gap, loop;
         IntPtr buf;
         byte[] raw;
         float[] q, prev;
+        readonly Queue<float> heard = new Queue<float>();
         int head, count;
         long pos;
         double last, carry, run, since, rpos;
@@ -139,8 +140,9 @@ namespace CrazySound
                 ch = Marshal.ReadInt16(format, 2); rate = Marshal.ReadInt32(format, 4);
                 block = Marshal.ReadInt16(format, 12); bits = Marshal.ReadInt16(format, 14);
                 fl = tag == 3;
+                loop = e.Flow == 0 && (streamFlags & 0x20000) != 0;
                 bool ok = (fl ? bits == 32 : tag == 1 && (bits == 16 || bits == 24 || bits == 32)) && ch > 0 && rate > 0 && block == ch * bits / 8;
-                if (!ok || e.Flow == 1 && (!fl || ch != e.Ch || rate != e.Rate)) return BadFormat;
+                if (!ok || (e.Flow == 1 || loop) && (!fl || ch != e.Ch || rate != e.Rate)) return BadFormat;
                 packet = rate / 100;
                 size = Math.Max(packet, (int)(bufferDuration * rate / 10000000));
                 buf = Marshal.AllocHGlobal(size * block);
@@ -223,7 +225,7 @@ namespace CrazySound
             service = null;
             int hr = Check();
             if (hr != 0) return hr;
-            if (iid == (e.Flow == 0 ? typeof(IAudioRenderClient) : typeof(IAudioCaptureClient)).GUID) service = this;
+            if (iid == (e.Flow == 0 && !loop ? typeof(IAudioRenderClient) : typeof(IAudioCaptureClient)).GUID) service = this;
             return service == null ? Endpoints.E_NOINTERFACE : 0;
         }
 
@@ -269,7 +271,7 @@ namespace CrazySound
         // Plays the frames due since the last call; an empty queue loses the time, as an underrun.
         public void Advance()
         {
-            if (!started || e.Flow != 0 || e.State != DeviceState.Active) return;
+            if (!started || loop || e.Flow != 0 || e.State != DeviceState.Active) return;
             double now = Endpoints.Now, due = (now - last) * rate + carry;
             int n = (int)Math.Min(count, due);
             carry = n == count ? 0 : due - n;
@@ -292,7 +294,10 @@ namespace CrazySound
                 e.Recent.Enqueue(new KeyValuePair<double, float[]>(now - (double)(n - end) / rate, pk));
             }
             e.Trim(now);
-            if (!string.IsNullOrEmpty(Endpoints.Sink)) e.Write(Endpoints.Sink, Resample(o, n, ec));
+            float[] r = Resample(o, n, ec);
+            if (!string.IsNullOrEmpty(Endpoints.Sink)) e.Write(Endpoints.Sink, r);
+            foreach (AudioClient c in e.Started)
+                if (c.loop) foreach (float v in r) c.heard.Enqueue(v);
         }
 
         // Linear interpolation to the output's rate, carrying the position and last frame over.
@@ -318,6 +323,14 @@ namespace CrazySound
 
         // Capture
 
+        // Frames ready to capture: a loopback gets what the output's streams have played.
+        long Ready()
+        {
+            if (!loop) return Avail();
+            e.Play();
+            return heard.Count / ch;
+        }
+
         long Avail()
         {
             long due = (long)((run + (started ? Endpoints.Now - since : 0)) * rate);
@@ -332,10 +345,10 @@ namespace CrazySound
                 data = IntPtr.Zero; frames = flags = 0; devicePosition = qpcPosition = 0;
                 int hr = Check();
                 if (hr != 0) return hr;
-                if (Avail() < packet) return Empty;
-                float[] g = e.Gains(), s = new float[packet * ch];
+                if (Ready() < packet) return Empty;
+                float[] g = e.Gains(), s = loop ? heard.Take(packet * ch).ToArray() : new float[packet * ch];
                 double w = 2 * Math.PI * e.Freq / rate;
-                for (int f = 0; f < packet; f++)
+                for (int f = 0; f < packet && !loop; f++)
                     for (int c = 0; c < ch; c++) s[f * ch + c] = (float)(Math.Sin(w * (pos + f)) * e.Amp(c) * g[c]);
                 Marshal.Copy(s, 0, buf, s.Length);
                 data = buf; frames = packet; flags = gap ? 1 : 0; devicePosition = pos;
@@ -351,6 +364,7 @@ namespace CrazySound
             {
                 int hr = Check();
                 if (hr == 0) pos += frames;
+                for (int i = 0; hr == 0 && loop && i < frames * ch && heard.Count > 0; i++) heard.Dequeue();
                 return hr;
             }
         }
@@ -360,7 +374,7 @@ namespace CrazySound
             lock (Endpoints.Lock)
             {
                 int hr = Check();
-                frames = hr == 0 && Avail() >= packet ? packet : 0;
+                frames = hr == 0 && Ready() >= packet ? packet : 0;
                 return hr;
             }
         }
