@@ -23,8 +23,7 @@ abstract class DeviceView : Control {
     protected bool muted;
     public float Pan;
     protected bool PanOk;
-    event Action<DeviceView, string> cn;
-    public event Action<DeviceView, string> Command { add => cn = (Action<DeviceView, string>)Delegate.Combine(cn, value); remove => cn = (Action<DeviceView, string>)Delegate.Remove(cn, value); }
+    public event Action<DeviceView, string> Command;
 
     protected DeviceView(DeviceInfo i) {
         Info = i;
@@ -37,7 +36,7 @@ abstract class DeviceView : Control {
     protected virtual bool WantChannels => Info.Flow == EData.Capture;
 
     protected void Fire(string cmd) {
-        if (cn != null) cn(this, cmd);
+        if (Command != null) Command(this, cmd);
     }
 
     // Chaque voie a son propre peak et son propre hold.
