@@ -55,7 +55,7 @@ namespace CrazySound {
         protected override bool WantChannels { get { return true; } } // la chaîne A/D d'une entrée appartient à la carte
 
         // Zone de fader verticale (sous le titre, au-dessus des boutons)
-        int FTop { get { return Info.Flow == 1 ? 284 : 194; } }
+        int FTop { get { return Info.Flow == EData.Capture ? 284 : 194; } }
         /// <summary>
         /// The fader zone is never shorter than 120 px, so a short card still gives a usable
         /// travel; below that height the zone runs past the mute and default buttons instead of
@@ -96,7 +96,7 @@ namespace CrazySound {
             rGain = new Rectangle(12, 166, 116, 20);   // micros : remplace l'en-tête (plus de VU là)
             rEPan = new Rectangle(12, 210, 116, 20);
             // Balance : sous les curseurs du mixeur, sinon sous la scribble (sources)
-            rPan = new Rectangle(12, Info.Flow == 1 ? 254 : 164, 116, 20);
+            rPan = new Rectangle(12, Info.Flow == EData.Capture ? 254 : 164, 116, 20);
             rFader = new Rectangle(34, FTop, 54, FBot - FTop);
             // 3 px d'actif + 1 de blanc, largeur fixe, serré dans le slot : rien ne déborde
             rMeters = new Rectangle(106, FTop, 24, FBot - FTop);
@@ -127,13 +127,13 @@ namespace CrazySound {
             Invalidate();
         }
 
-        bool HasTest { get { return Active && Info.Flow == 0; } }
+        bool HasTest { get { return Active && Info.Flow == EData.Render; } }
         /// <summary>
         /// Not clickable on a split right voice. Active cards are clickable unless already both
         /// default and communication default; state 2 cards stay clickable so the same button can
         /// send "enable".
         /// </summary>
-        bool DefClickable { get { return Sub != 1 && ((Active && (!Info.IsDefault || !Info.IsComm)) || Info.State == 2); } }
+        bool DefClickable { get { return Sub != 1 && ((Active && (!Info.IsDefault || !Info.IsComm)) || Info.State == DeviceState.Disabled); } }
 
         /// <summary>
         /// Test order matters where rectangles overlap: power before scribble, and the sliders
@@ -146,7 +146,7 @@ namespace CrazySound {
             if (HasTest && Playing != null && rStop.Contains(p)) return rStop;
             if (HasTest && Playing == null && rTest.Contains(p)) return rTest;
             if (HasTest && Playing == null && rMusic.Contains(p)) return rMusic;
-            if (Active && Info.Flow == 1 && rMode.Contains(p)) return rMode;
+            if (Active && Info.Flow == EData.Capture && rMode.Contains(p)) return rMode;
             if (IsMixIn) { var g = Rectangle.Inflate(rGain, 0, 4); if (g.Contains(p)) return rGain; }
             if (IsMixIn) { var e = Rectangle.Inflate(rEPan, 0, 4); if (e.Contains(p)) return rEPan; }
             if (Active && PanOk && Sub != 1) { var r = Rectangle.Inflate(rPan, 0, 4); if (r.Contains(p)) return rPan; }
@@ -277,7 +277,7 @@ namespace CrazySound {
                 Icons.Draw(g, 17, rPower.X + 3, rPower.Y + 3, 16, hover == rPower ? ((hasColor && on) ? onC : Color.White) : (on ? ((hasColor && on) ? onC : (def ? Color.FromArgb(230, 255, 255, 255) : Theme.Green)) : Theme.Faint));
 
             // A split voice gets " · G" or " · D" after its name; Sub 1 is the right voice.
-            string tag = (Info.Flow == 1 && InputMode == "split") ? (Sub == 1 ? " · D" : " · G") : "";
+            string tag = (Info.Flow == EData.Capture && InputMode == "split") ? (Sub == 1 ? " · D" : " · G") : "";
             TextRenderer.DrawText(g, shortName + tag, Theme.FBtn,
                 new Rectangle(rScrib.X + 6, rScrib.Y + 27, rScrib.Width - 12, 32),
                 (hasColor && on) ? onC : (def ? Color.White : (on ? Theme.Text : Theme.Dim)),
@@ -298,7 +298,7 @@ namespace CrazySound {
                 if (Playing != null) DrawBtn(g, rStop, Playing == "music" ? "Stop" : "Stop", true, true, 12, hover == rStop);
                 else { DrawBtn(g, rTest, "Test", true, false, 9, hover == rTest); DrawBtn(g, rMusic, "", true, false, 13, hover == rMusic); }
             }
-            if (on && Info.Flow == 1) DrawBtn(g, rMode, DeviceView.ModeLabel(InputMode, OneSide), true, false, -1, hover == rMode);
+            if (on && Info.Flow == EData.Capture) DrawBtn(g, rMode, DeviceView.ModeLabel(InputMode, OneSide), true, false, -1, hover == rMode);
 
             // Gain + balance du micro (le VU est dans l'en-tête : la jauge de point est partie)
             if (IsMixIn) {
@@ -318,9 +318,9 @@ namespace CrazySound {
             // A negative volume means no reading, so a vertical status label takes the fader's
             // place.
             if (on && Vol != null && volume >= 0f) DrawFader(g);
-            else DrawVertical(g, on ? (Sub == 1 ? "CANAL D" : (Info.Flow == 1 && Note != null ? "MESURE OFF" : "—"))
-                                  : (Info.State == 2 ? "DÉSACTIVÉ" : (Info.State == 8 ? "DÉBRANCHÉ" : "ABSENT")),
-                                Info.State == 8 ? Theme.Orange : Theme.Faint);
+            else DrawVertical(g, on ? (Sub == 1 ? "CANAL D" : (Info.Flow == EData.Capture && Note != null ? "MESURE OFF" : "—"))
+                                  : (Info.State == DeviceState.Disabled ? "DÉSACTIVÉ" : (Info.State == DeviceState.Unplugged ? "DÉBRANCHÉ" : "ABSENT")),
+                                Info.State == DeviceState.Unplugged ? Theme.Orange : Theme.Faint);
 
             // Mesure d'appareil (vue appareil) : meter vidéo + chiffres + mute d'appareil
             if (on) DrawMeters(g);
@@ -352,7 +352,7 @@ namespace CrazySound {
             }
 
             if (on) DrawBtn(g, rDef, (Info.IsDefault && Info.IsComm) ? "Défaut" : "Par défaut", DefClickable, true, DefClickable ? -1 : 10, hover == rDef);
-            else if (Info.State == 2) DrawBtn(g, rDef, "Activer", true, true, -1, hover == rDef);
+            else if (Info.State == DeviceState.Disabled) DrawBtn(g, rDef, "Activer", true, true, -1, hover == rDef);
 
             // Repère discret : « Canal n » (ordre des appareils sous cette clé), ou NOUVEAU
             bool flash = DateTime.Now < NewUntil;
@@ -362,8 +362,8 @@ namespace CrazySound {
         }
 
         // --- micro : modèle + contrôles ---
-        bool IsMixIn { get { return Active && Info.Flow == 1; } }
-        bool IsSplit { get { return Info.Flow == 1 && InputMode == "split"; } }
+        bool IsMixIn { get { return Active && Info.Flow == EData.Capture; } }
+        bool IsSplit { get { return Info.Flow == EData.Capture && InputMode == "split"; } }
         bool VoiceMuted { get { var m = MixEngine.Get(Info.Id); return Sub == 1 ? m.MuteB : m.MuteA; } }
         /// <summary>
         /// Within ±0.04 of centre reads "C"; elsewhere the side and a percent, e.g. -0.25 gives "G
@@ -431,7 +431,7 @@ namespace CrazySound {
             Rectangle r = rPan;
             bool atC = Math.Abs(Pan) < 0.04f;
             string val = atC ? "C" : ((Pan < 0 ? "G " : "D ") + (int)Math.Round(Math.Abs(Pan) * 100));
-            Theme.Draw(g, Info.Flow == 1 ? "BAL. WINDOWS" : "BALANCE", fLed, new Rectangle(r.X + 2, r.Y - 17, 80, 14), Theme.Faint,
+            Theme.Draw(g, Info.Flow == EData.Capture ? "BAL. WINDOWS" : "BALANCE", fLed, new Rectangle(r.X + 2, r.Y - 17, 80, 14), Theme.Faint,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             Theme.Draw(g, val, fLed, new Rectangle(r.Right - 44, r.Y - 17, 42, 14), atC ? Theme.Dim : Theme.BrandB,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.Right | TextFormatFlags.NoPadding);
@@ -557,7 +557,7 @@ namespace CrazySound {
             g.SmoothingMode = sm;
             if (n == 1)
                 Theme.Draw(g, lab[0], fScale, new Rectangle(rMeters.X - 6, FBot - 6, 36, 12),
-                    Info.Flow == 1 && InputMode != "st" ? Theme.BrandB : Theme.Faint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                    Info.Flow == EData.Capture && InputMode != "st" ? Theme.BrandB : Theme.Faint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             else for (int c = 0; c < n; c++)
                 Theme.Draw(g, lab[c], fScale, new Rectangle(rMeters.X - 1 + c * 13, FBot - 6, 11, 12), Theme.Faint,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);

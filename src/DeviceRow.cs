@@ -23,15 +23,15 @@ namespace CrazySound
             Margin = new Padding(0, 0, 8, 10);
             iconKind = Icons.ForDevice(i);
             btn1On = true;
-            if (i.State == 1)
+            if (i.State == DeviceState.Active)
             {
                 btn1 = "Par défaut";
                 // The default button stays clickable unless the device is already both the default
                 // and the communications default.
                 btn1On = !i.IsDefault || !i.IsComm;
-                if (i.Flow == 0) btn2 = "Tester";
+                if (i.Flow == EData.Render) btn2 = "Tester";
             }
-            else if (i.State == 2) btn1 = "Activer";
+            else if (i.State == DeviceState.Disabled) btn1 = "Activer";
         }
 
         protected override void InvalidateMeters()
@@ -189,7 +189,7 @@ namespace CrazySound
             Icons.Draw(g, iconKind, badge.X + 10, badge.Y + 10, 22,
                 cust && on ? Theme.OnColor(cc) : (on && Info.IsDefault) ? Color.White : on ? Theme.BrandB : Theme.Faint);
 
-            Color ledColor = on ? Theme.Green : Info.State == 8 ? Theme.Orange : Theme.Faint;
+            Color ledColor = on ? Theme.Green : Info.State == DeviceState.Unplugged ? Theme.Orange : Theme.Faint;
             using (var ring = new SolidBrush(on ? (hot ? Theme.CardHot : Theme.Card) : Theme.CardOff))
                 g.FillEllipse(ring, badge.Right - 9, badge.Bottom - 9, 14, 14);
             using (var led = new SolidBrush(ledColor)) g.FillEllipse(led, badge.Right - 6.5f, badge.Bottom - 6.5f, 9, 9);
@@ -201,7 +201,7 @@ namespace CrazySound
             if (Info.IsComm) tags.Add(Tuple.Create("COMM.", Color.FromArgb(46, 38, 84), Color.FromArgb(196, 181, 253), false));
             if (DateTime.Now < NewUntil) tags.Add(Tuple.Create("NOUVEAU", Color.FromArgb(72, 42, 14), Theme.Orange, false));
             if (OneSide >= 0) tags.Add(Tuple.Create(OneSide == 0 ? "CANAL G SEUL" : "CANAL D SEUL", Color.FromArgb(72, 42, 14), Theme.Orange, false));
-            if (Info.Flow == 1 && InputMode != "st" && InputMode != "auto")
+            if (Info.Flow == EData.Capture && InputMode != "st" && InputMode != "auto")
                 tags.Add(Tuple.Create(ModeLabel(InputMode, -1), Color.FromArgb(46, 38, 84), Color.FromArgb(196, 181, 253), false));
             // Each tag pill is its text width plus 8 px padding on each side, and 6 px separates
             // pills; the name gets whatever width remains, but at least 40 px.
@@ -241,7 +241,7 @@ namespace CrazySound
             if (on)
             {
                 // A recording device with no capture shows its note in place of the meter.
-                if (Info.Flow == 1 && Cap == null && Note != null)
+                if (Info.Flow == EData.Capture && Cap == null && Note != null)
                     Theme.Draw(g, Note, Theme.FSub, new Rectangle(TX, 64, bx - TX, 18),
                         Theme.Orange, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                 else DrawMeter(g);
@@ -249,13 +249,13 @@ namespace CrazySound
             }
             else
             {
-                string msg = Info.State == 2
+                string msg = Info.State == DeviceState.Disabled
                     ? "Désactivé  ·  bouton Activer pour le rendre disponible"
-                    : Info.State == 8
+                    : Info.State == DeviceState.Unplugged
                         ? "Débranché  ·  brancher le câble ou la prise jack"
                         : "Absent  ·  pilote présent, matériel non détecté";
                 Theme.Draw(g, msg, Theme.FSub, new Rectangle(TX, 66, bx - TX, 18),
-                    Info.State == 8 ? Theme.Orange : Theme.Faint,
+                    Info.State == DeviceState.Unplugged ? Theme.Orange : Theme.Faint,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
             }
 

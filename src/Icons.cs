@@ -7,7 +7,7 @@ namespace CrazySound
     /* Small vector icons, drawn on a 24-unit grid scaled to the requested size. */
     static class Icons
     {
-        public static int ForDevice(DeviceInfo d) { return d.Flow == 0 || d.IsLoopback ? 0 : 3; }
+        public static int ForDevice(DeviceInfo d) { return d.Flow == EData.Render || d.IsLoopback ? 0 : 3; }
 
         static PointF P(float x, float y) { return new PointF(x, y); }
 

@@ -134,7 +134,7 @@ namespace CrazySound
                     r.Tick();
                     // The master level is taken from the default output row. If there are several
                     // such rows, the last one wins; with none the pulse is 0.
-                    if (r.Info.Flow == 0 && r.Info.IsDefault) master = r.Level;
+                    if (r.Info.Flow == EData.Render && r.Info.IsDefault) master = r.Level;
                 }
                 top.Pulse(master);
                 if (top.Net != CsServer.State) { top.Net = CsServer.State; top.Invalidate(); }
@@ -260,7 +260,7 @@ namespace CrazySound
         {
             // Only an active default output counts as master. The master volume, mute and monitor
             // do nothing without one.
-            return rows.FirstOrDefault(r => r.Info.Flow == 0 && r.Info.IsDefault && r.Info.State == DEVICE_STATE_ACTIVE);
+            return rows.FirstOrDefault(r => r.Info.Flow == EData.Render && r.Info.IsDefault && r.Info.State == DEVICE_STATE_ACTIVE);
         }
 
         Control BuildStudio()
@@ -692,14 +692,14 @@ namespace CrazySound
             {
                 DeviceView v;
                 if (consoleMode)
-                    v = new ChannelStrip(d) { ChannelLabel = d.IsLoopback ? "RETOUR PC" : d.Flow == 0 ? "OUT " + (++nOut) : "IN " + (++nIn) };
+                    v = new ChannelStrip(d) { ChannelLabel = d.IsLoopback ? "RETOUR PC" : d.Flow == EData.Render ? "OUT " + (++nOut) : "IN " + (++nIn) };
                 else
                     v = new DeviceRow(d);
                 Setup(v);
-                (d.Flow == 0 ? pOut : pIn).Controls.Add(v);
+                (d.Flow == EData.Render ? pOut : pIn).Controls.Add(v);
                 // Mix personnalisé (Console) : la tranche d'entrée devient la voie gauche (G) et une
                 // seconde tranche (D) s'ajoute à la suite, pour le gain et le pan indépendants.
-                if (consoleMode && d.Flow == 1 && v.InputMode == "split")
+                if (consoleMode && d.Flow == EData.Capture && v.InputMode == "split")
                 {
                     ChannelStrip s0 = (ChannelStrip)v;
                     s0.Sub = 0;
@@ -717,12 +717,12 @@ namespace CrazySound
             pOut.AutoScrollPosition = new Point(-oPos.X, -oPos.Y);
             pIn.AutoScrollPosition = new Point(-iPos.X, -iPos.Y);
 
-            hOut.Set(all.Where(d => d.Flow == 0));
-            hIn.Set(all.Where(d => d.Flow == 1));
+            hOut.Set(all.Where(d => d.Flow == EData.Render));
+            hIn.Set(all.Where(d => d.Flow == EData.Capture));
 
             // Studio : listes de périphériques actifs pour le lecteur et l'enregistreur
-            FillCombo(cbOut, all.Where(d => d.Flow == 0 && d.State == DEVICE_STATE_ACTIVE), d => d.IsDefault);
-            FillCombo(cbIn, all.Where(d => d.Flow == 1 && d.State == DEVICE_STATE_ACTIVE).OrderBy(d => d.IsLoopback), d => d.IsDefault);
+            FillCombo(cbOut, all.Where(d => d.Flow == EData.Render && d.State == DEVICE_STATE_ACTIVE), d => d.IsDefault);
+            FillCombo(cbIn, all.Where(d => d.Flow == EData.Capture && d.State == DEVICE_STATE_ACTIVE).OrderBy(d => d.IsLoopback), d => d.IsDefault);
             // L'écoute suit un changement de sortie Master ou d'entrée
             if (monitor != null)
             {
@@ -755,7 +755,7 @@ namespace CrazySound
                 if (dev.Activate(ref meter, CLSCTX_ALL, IntPtr.Zero, out obj) == 0) row.Meter = (IAudioMeterInformation)obj;
                 Guid vol = Core.IID_Volume;
                 if (dev.Activate(ref vol, CLSCTX_ALL, IntPtr.Zero, out obj) == 0) row.Vol = (IAudioEndpointVolume)obj;
-                if (row.Info.Flow == 1)
+                if (row.Info.Flow == EData.Capture)
                 {
                     // Entrées : niveau mesuré par capture, désactivable par l'interrupteur du haut
                     if (chkMeterIn.Checked)
@@ -776,7 +776,7 @@ namespace CrazySound
         void OnCommand(DeviceView row, string cmd)
         {
             DeviceInfo d = row.Info;
-            string kind = d.Flow == 0 ? "Sortie" : "Entrée";
+            string kind = d.Flow == EData.Render ? "Sortie" : "Entrée";
 
             if (cmd.StartsWith("color:"))
             {
@@ -985,7 +985,7 @@ namespace CrazySound
 
         static string DeviceLine(DeviceInfo d)
         {
-            return (d.Flow == 0 ? "Sortie" : "Entrée") + " · " + d.Display + (d.Display != d.Name ? " (" + d.Name + ")" : "") + " · " + StateName(d.State) + (d.Format != "" ? " · " + d.Format : "");
+            return (d.Flow == EData.Render ? "Sortie" : "Entrée") + " · " + d.Display + (d.Display != d.Name ? " (" + d.Name + ")" : "") + " · " + StateName(d.State) + (d.Format != "" ? " · " + d.Format : "");
         }
 
         TicketsForm ticketsForm;
@@ -1024,11 +1024,11 @@ namespace CrazySound
             sb.AppendLine();
             sb.AppendLine("--- relevé automatique CrazySound " + "0.6" + " ---");
             sb.AppendLine("Machine : " + (CsServer.Pseudo != "" ? CsServer.Pseudo + " (" + CsServer.PcName + ")" : CsServer.PcName) + " · " + CsServer.Model + " · " + CsServer.Os);
-            sb.AppendLine((d.Flow == 0 ? "Sortie" : "Entrée") + " : " + d.Display + (d.Display != d.Name ? " (nom Windows : " + d.Name + ")" : ""));
+            sb.AppendLine((d.Flow == EData.Render ? "Sortie" : "Entrée") + " : " + d.Display + (d.Display != d.Name ? " (nom Windows : " + d.Name + ")" : ""));
             sb.AppendLine("Carte : " + d.Adapter + " · format : " + d.Format + " · état : " + StateName(d.State) + (d.IsDefault ? " · par défaut" : "") + (d.IsComm ? " · communications" : ""));
             if (d.State == DEVICE_STATE_ACTIVE && row.VolumeValue >= 0)
                 sb.AppendLine("Volume : " + (int)Math.Round(row.VolumeValue * 100) + " %" + (row.IsMuted ? " (coupé)" : "") + (row.CanPan ? " · balance Windows : " + (Math.Abs(row.Pan) < 0.04 ? "centre" : (row.Pan < 0 ? "gauche " : "droite ") + (int)Math.Round(Math.Abs(row.Pan) * 100)) : ""));
-            if (d.Flow == 1)
+            if (d.Flow == EData.Capture)
             {
                 sb.AppendLine("Source CrazySound : " + DeviceView.ModeLabel(row.InputMode, -1));
                 if (row.OneSide >= 0) sb.AppendLine("Constat : un seul canal reçoit du son (" + (row.OneSide == 0 ? "gauche" : "droite") + ")");
@@ -1052,7 +1052,7 @@ namespace CrazySound
                 tx("Par défaut (tout)", "default");
                 tx("Par défaut : multimédia seulement", "default-media");
                 tx("Par défaut : communications seulement (Teams, Discord...)", "default-comm");
-                if (d.Flow == 0)
+                if (d.Flow == EData.Render)
                 {
                     m.Items.Add(new ToolStripSeparator());
                     tx("Tester", "test");
@@ -1076,7 +1076,7 @@ namespace CrazySound
             }
 
             // Source d'entrée (traitement CrazySound)
-            if (d.Flow == 1)
+            if (d.Flow == EData.Capture)
             {
                 m.Items.Add(new ToolStripSeparator());
                 string[] modes = { "st", "g", "d", "m", "split" };
@@ -1087,7 +1087,7 @@ namespace CrazySound
             m.Items.Add(new ToolStripSeparator());
             tx("Renommer...", "rename");
             ta("Signaler un problème (ticket)...", () => OpenTickets(row.Info.Display + (row.Info.Display != row.Info.Name ? " (" + row.Info.Name + ")" : ""), Report(row)));
-            if (d.Flow == 1 && row.InputMode == "split" && row.Vol != null)
+            if (d.Flow == EData.Capture && row.InputMode == "split" && row.Vol != null)
                 ta(row.IsMuted ? "Rétablir le micro dans Windows" : "Couper le micro dans Windows (tous les logiciels)", () => row.ToggleMuteExt());
 
             // Couleur de la voie
@@ -1107,7 +1107,7 @@ namespace CrazySound
             ta("Copier le nom", () => Clipboard.SetText(d.Display));
             m.Items.Add(new ToolStripSeparator());
             ta("Panneau Son Windows", () => Launch("control.exe", "mmsys.cpl"));
-            if (d.Flow == 1) ta("Confidentialité du micro (Windows)", () => Launch("ms-settings:privacy-microphone", null));
+            if (d.Flow == EData.Capture) ta("Confidentialité du micro (Windows)", () => Launch("ms-settings:privacy-microphone", null));
 
             m.Closed += delegate
             {

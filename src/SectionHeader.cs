@@ -29,7 +29,7 @@ namespace CrazySound
             chips.Clear();
             // State 1 counts as active, 2 as disabled, 8 as unplugged; other states are not
             // counted.
-            int act = l.Count(d => d.State == 1), idl = l.Count(d => d.State == 2), dc = l.Count(d => d.State == 8);
+            int act = l.Count(d => d.State == DeviceState.Active), idl = l.Count(d => d.State == DeviceState.Disabled), dc = l.Count(d => d.State == DeviceState.Unplugged);
             // The active chip is always shown, even at zero; "0 actif" stays singular since only
             // counts above one take an "s".
             chips.Add(new KeyValuePair<string, Color>(act + " actif" + (act > 1 ? "s" : ""), Theme.Green));

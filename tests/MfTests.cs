@@ -66,7 +66,7 @@ namespace CrazySound.Tests
         public void PlaysFileToDefaultOutput()
         {
             string wav = Wav("sine.wav", 48000, 24000, i => (short)(16000 * Math.Sin(i * 0.05)));
-            string id = Core.List(Core.NewEnumerator()).First(d => d.Flow == 0 && d.IsDefault && d.State == 1).Id;
+            string id = Core.List(Core.NewEnumerator()).First(d => d.Flow == EData.Render && d.IsDefault && d.State == DeviceState.Active).Id;
             // The stand-in appends each output's sound to one float WAV per output, so only the
             // part written after the start is looked at.
             var before = Directory.GetFiles(TestEnv.Sink).ToDictionary(f => f, f => new FileInfo(f).Length);

@@ -140,9 +140,9 @@ namespace CrazySound
                 ch = Marshal.ReadInt16(format, 2); rate = Marshal.ReadInt32(format, 4);
                 block = Marshal.ReadInt16(format, 12); bits = Marshal.ReadInt16(format, 14);
                 fl = tag == 3;
-                loop = e.Flow == 0 && (streamFlags & 0x20000) != 0;
+                loop = e.Flow == EData.Render && (streamFlags & 0x20000) != 0;
                 bool ok = (fl ? bits == 32 : tag == 1 && (bits == 16 || bits == 24 || bits == 32)) && ch > 0 && rate > 0 && block == ch * bits / 8;
-                if (!ok || (e.Flow == 1 || loop) && (!fl || ch != e.Ch || rate != e.Rate)) return BadFormat;
+                if (!ok || (e.Flow == EData.Capture || loop) && (!fl || ch != e.Ch || rate != e.Rate)) return BadFormat;
                 packet = rate / 100;
                 size = Math.Max(packet, (int)(bufferDuration * rate / 10000000));
                 buf = Marshal.AllocHGlobal(size * block);
@@ -161,7 +161,7 @@ namespace CrazySound
             lock (Endpoints.Lock)
             {
                 Advance();
-                frames = e.Flow == 0 ? count : (int)Avail();
+                frames = e.Flow == EData.Render ? count : (int)Avail();
                 return Check();
             }
         }
@@ -225,7 +225,7 @@ namespace CrazySound
             service = null;
             int hr = Check();
             if (hr != 0) return hr;
-            if (iid == (e.Flow == 0 && !loop ? typeof(IAudioRenderClient) : typeof(IAudioCaptureClient)).GUID) service = this;
+            if (iid == (e.Flow == EData.Render && !loop ? typeof(IAudioRenderClient) : typeof(IAudioCaptureClient)).GUID) service = this;
             return service == null ? Endpoints.E_NOINTERFACE : 0;
         }
 
@@ -271,7 +271,7 @@ namespace CrazySound
         // Plays the frames due since the last call; an empty queue loses the time, as an underrun.
         public void Advance()
         {
-            if (!started || loop || e.Flow != 0 || e.State != DeviceState.Active) return;
+            if (!started || loop || e.Flow != EData.Render || e.State != DeviceState.Active) return;
             double now = Endpoints.Now, due = (now - last) * rate + carry;
             int n = (int)Math.Min(count, due);
             carry = n == count ? 0 : due - n;
