@@ -482,12 +482,12 @@ namespace CrazySound
                 int outCap;
                 Check(aout.GetBufferSize(out outCap));
                 // Garde à viser en avance : couvre au moins 5 ms.
-                long minW, outPer;
-                aout.GetDevicePeriod(out minW, out outPer);
+                long defPeriod, minPeriod;
+                aout.GetDevicePeriod(out defPeriod, out minPeriod);
                 // The target is at least rate / 200 frames, which is 5 ms (240 frames at 48000
-                // Hz), or twice the minimum device period. For a 3 ms period at 48000 Hz, that
+                // Hz), or twice the default device period. For a 3 ms period at 48000 Hz, that
                 // gives 144 × 2 = 288.
-                int target = Math.Max(rate / 200, (int)(minW * rate / 10000000) * 2);
+                int target = Math.Max(rate / 200, (int)(defPeriod * rate / 10000000) * 2);
                 // The ceiling is the target plus 5 ms, never more than the device buffer.
                 int ceiling = Math.Min(outCap, target + rate / 200);
                 Guid g3 = Core.IID_RenderClient;
@@ -497,7 +497,7 @@ namespace CrazySound
                 Check(ain.Start());
                 bool startedOut = false;
                 byte[] inB = new byte[0];
-                float[] L = new float[0], R = new float[0], mx8 = new float[0];
+                float[] L = new float[0], R = new float[0], outLR = new float[0];
                 while (!stop)
                 {
                     Thread.Sleep(2);
@@ -516,7 +516,7 @@ namespace CrazySound
                         cap.ReleaseBuffer(n);
                         if (L.Length < n)
                         {
-                            L = new float[n]; R = new float[n]; mx8 = new float[n * 2];
+                            L = new float[n]; R = new float[n]; outLR = new float[n * 2];
                         }
                         for (int f = 0; f < n; f++)
                         {
@@ -524,8 +524,8 @@ namespace CrazySound
                             // Mono input is copied to both sides.
                             R[f] = chIn > 1 ? (float)Recorder.ReadS(inB, f * blockIn + bpsIn, bpsIn, flIn) : L[f];
                         }
-                        if (Mix != null) MixEngine.ProcessBlock(Mix, L, R, n, mx8);
-                        else for (int f = 0; f < n; f++) { mx8[2 * f] = L[f]; mx8[2 * f + 1] = R[f]; }
+                        if (Mix != null) MixEngine.ProcessBlock(Mix, L, R, n, outLR);
+                        else for (int f = 0; f < n; f++) { outLR[2 * f] = L[f]; outLR[2 * f + 1] = R[f]; }
                         // Écrire plus que la garde est audible en retard : petits paquets
                         // jusqu'à viser la garde, puis plus du tout.
                         int pad;
@@ -538,7 +538,7 @@ namespace CrazySound
                         int off = n - w;
                         IntPtr buf;
                         if (ren.GetBuffer(w, out buf) != 0) continue;
-                        Marshal.Copy(mx8, off * 2, buf, w * 2);
+                        Marshal.Copy(outLR, off * 2, buf, w * 2);
                         ren.ReleaseBuffer(w, 0);
                         // Output starts only once about half the target is queued, to avoid an
                         // immediate underrun.

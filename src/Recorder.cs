@@ -163,7 +163,7 @@ namespace CrazySound
                 long dataBytes = 0;
                 long framesOut = 0; // images écrites dans le WAV
                 byte[] raw = new byte[0], outB = new byte[0];
-                float[] l8 = new float[0], r8 = new float[0], mx8 = new float[0];
+                float[] L = new float[0], R = new float[0], outLR = new float[0];
                 while (!stop)
                 {
                     Thread.Sleep(10);
@@ -184,15 +184,15 @@ namespace CrazySound
                         if (Mix != null)
                         {
                             // Effets : lectures des deux premiers canaux, sortie stéréo float 32 bits.
-                            if (l8.Length < n) { l8 = new float[n]; r8 = new float[n]; mx8 = new float[n * 2]; }
+                            if (L.Length < n) { L = new float[n]; R = new float[n]; outLR = new float[n * 2]; }
                             for (int f = 0; f < n; f++)
                             {
-                                l8[f] = (float)ReadS(raw, f * block, bps, fl);
-                                r8[f] = ch > 1 ? (float)ReadS(raw, f * block + bps, bps, fl) : l8[f];
+                                L[f] = (float)ReadS(raw, f * block, bps, fl);
+                                R[f] = ch > 1 ? (float)ReadS(raw, f * block + bps, bps, fl) : L[f];
                             }
-                            MixEngine.ProcessBlock(Mix, l8, r8, n, mx8);
+                            MixEngine.ProcessBlock(Mix, L, R, n, outLR);
                             if (outB.Length < n * 8) outB = new byte[n * 8];
-                            Buffer.BlockCopy(mx8, 0, outB, 0, n * 8);
+                            Buffer.BlockCopy(outLR, 0, outB, 0, n * 8);
                             outv = outB; rawBytes = n * 8; obps = 4; oFl = true;
                         }
                         else if (mono)
@@ -209,21 +209,16 @@ namespace CrazySound
                         w.Write(outv, 0, rawBytes); dataBytes += rawBytes; framesOut += n;
 
                         float pk = 0;
-                        // raw temporarily points at the written bytes so one loop measures the
-                        // peak for every format. It is restored afterwards so the capture buffer
-                        // keeps its own array.
-                        byte[] save = raw; raw = outv;
                         for (int i = 0; i + obps <= rawBytes; i += obps)
                         {
                             float av;
-                            if (oFl && obps == 4) av = Math.Abs(BitConverter.ToSingle(raw, i));
-                            else if (obps == 2) av = Math.Abs(BitConverter.ToInt16(raw, i) / 32768f);
-                            else if (obps == 3) av = Math.Abs(((raw[i] << 8) | (raw[i + 1] << 16) | (raw[i + 2] << 24)) / 2147483648f);
-                            else if (obps == 4) av = Math.Abs(BitConverter.ToInt32(raw, i) / 2147483648f);
+                            if (oFl && obps == 4) av = Math.Abs(BitConverter.ToSingle(outv, i));
+                            else if (obps == 2) av = Math.Abs(BitConverter.ToInt16(outv, i) / 32768f);
+                            else if (obps == 3) av = Math.Abs(((outv[i] << 8) | (outv[i + 1] << 16) | (outv[i + 2] << 24)) / 2147483648f);
+                            else if (obps == 4) av = Math.Abs(BitConverter.ToInt32(outv, i) / 2147483648f);
                             else av = 0;
                             if (av > pk) pk = av;
                         }
-                        raw = save;
                         if (pk > peak) peak = pk;
                         Seconds = (float)framesOut / rate;
                     }
