@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Media;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace CrazySound
 {
