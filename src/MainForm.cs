@@ -235,7 +235,7 @@ namespace CrazySound
         // ------------------------------------------- Strip Studio (lecteur, enregistreur, master)
         static string RecDir
         {
-            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), "CrazySound"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), "CrazySound"); }
         }
 
         void UI(Action a)
@@ -421,16 +421,16 @@ namespace CrazySound
                 else bRec.SetSub(takeSub);
             }
             // Master
-            DeviceView m2 = MasterRow();
-            bMaster.SetSub(m2 == null ? "aucune sortie par défaut" : m2.Info.Display);
-            masterMeter.Push(m2 == null ? 0f : m2.Level);
-            if (m2 != null)
+            DeviceView mst = MasterRow();
+            bMaster.SetSub(mst == null ? "aucune sortie par défaut" : mst.Info.Display);
+            masterMeter.Push(mst == null ? 0f : mst.Level);
+            if (mst != null)
             {
-                masterVol.Value = Math.Max(0f, m2.VolumeValue);
-                masterVol.Muted = m2.IsMuted;
+                masterVol.Value = Math.Max(0f, mst.VolumeValue);
+                masterVol.Muted = mst.IsMuted;
             }
             masterVol.Invalidate();
-            Color want = (m2 != null && m2.IsMuted) ? Color.FromArgb(220, 60, 60) : Color.Empty;
+            Color want = (mst != null && mst.IsMuted) ? Color.FromArgb(220, 60, 60) : Color.Empty;
             if (btnMute.Accent != want) { btnMute.Accent = want; btnMute.Invalidate(); }
         }
 
@@ -508,10 +508,10 @@ namespace CrazySound
             Choice ci = cbIn.SelectedItem as Choice;
             DeviceView mst = MasterRow();
             if (ci == null || mst == null) { SetStatus("Écoute impossible : il faut une entrée active et une sortie Master", true); tglMon.Checked = false; return; }
-            LiveMonitor ref0 = null;
-            ref0 = LiveMonitor.Start(ci.Id, mst.Info.Id, tglFollow.Checked ? MixEngine.Get(ci.Id) : null,
-                (err) => UI(() => { SetStatus("Écoute impossible : " + err, true); if (monitor == ref0) { monitor = null; tglMon.Checked = false; } }), null);
-            monitor = ref0;
+            LiveMonitor mon = null;
+            mon = LiveMonitor.Start(ci.Id, mst.Info.Id, tglFollow.Checked ? MixEngine.Get(ci.Id) : null,
+                (err) => UI(() => { SetStatus("Écoute impossible : " + err, true); if (monitor == mon) { monitor = null; tglMon.Checked = false; } }), null);
+            monitor = mon;
             SetStatus("Écoute de " + ci.Name + " dans " + mst.Info.Display + "   ·   ATTENTION : casque obligatoire, sinon larsen (sifflement)", true);
         }
 
@@ -526,34 +526,34 @@ namespace CrazySound
             if (ch == null) { SetStatus("Aucune entrée active à enregistrer", true); return; }
             // The file name has one-second resolution, so two takes started within the same second
             // share one path.
-            string path = System.IO.Path.Combine(RecDir, "test-micro-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".wav");
+            string path = Path.Combine(RecDir, "test-micro-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".wav");
             DeviceView r = rows.FirstOrDefault(x => x.Info.Id == ch.Id);
             bool follow = tglFollow.Checked;
             MixParams mp = MixEngine.Get(ch.Id);
             string how = follow ? " (suit la tranche : " + DeviceView.ModeLabel(mp.Mode, -1) + ", gain, pan ; fichier stéréo)" : " (stéréo brut, sans traitement)";
             if (!follow && r != null && r.OneSide >= 0) how += " ; astuce : seul le canal " + (r.OneSide == 0 ? "gauche" : "droit") + " reçoit du son";
-            Recorder ref0 = null;
-            ref0 = Recorder.Start(ch.Id, path, follow ? mp : null,
+            Recorder rec = null;
+            rec = Recorder.Start(ch.Id, path, follow ? mp : null,
                 (err) => UI(() => SetStatus("Enregistrement impossible : " + err, true)),
                 () => UI(() =>
                 {
                     // Only the recorder that is still current may reset the REC button. The file
                     // becomes lastTake only when the recorder reports Ok.
-                    if (recorder != ref0) return;
+                    if (recorder != rec) return;
                     recorder = null;
                     btnRec.Text = "REC";
                     btnRec.IconKind = 15;
                     btnRec.Invalidate();
-                    if (ref0.Ok)
+                    if (rec.Ok)
                     {
                         lastTake = path;
                         btnListen.Enabled = true;
-                        takeSub = Path.GetFileName(path) + "  (" + Fmt(ref0.Seconds) + ")";
+                        takeSub = Path.GetFileName(path) + "  (" + Fmt(rec.Seconds) + ")";
                         bRec.SetSub(takeSub);
                         SetStatus("Enregistré" + how + " : " + path + "   ·   Lire pour vérifier", false);
                     }
                 }));
-            recorder = ref0;
+            recorder = rec;
             recMeter.Clip = false;
             btnRec.IconKind = 12;
             bRec.SetSub("enregistrement : " + ch.Name);
@@ -734,7 +734,7 @@ namespace CrazySound
         void Attach(DeviceView row)
         {
             IMMDevice dev;
-            if (en.GetDevice(row.Info.Id, out dev) != 0) return;
+            if (en.GetDevice(row.Info.Id, out dev) != S_OK) return;
             try
             {
                 // The right-hand strip of a split pair only needs its own peak meter; volume and
@@ -744,16 +744,16 @@ namespace CrazySound
                 {
                     object o;
                     Guid iid = Core.IID_Meter;
-                    if (dev.Activate(ref iid, CLSCTX_ALL, IntPtr.Zero, out o) == 0) row.Meter = (IAudioMeterInformation)o;
+                    if (dev.Activate(ref iid, CLSCTX_ALL, IntPtr.Zero, out o) == S_OK) row.Meter = (IAudioMeterInformation)o;
                     return;
                 }
                 object obj;
                 Guid meter = Core.IID_Meter;
                 // Each Activate failure is ignored on its own, so a row can end up with a meter
                 // but no volume control, or neither. Callers must allow Meter and Vol to be null.
-                if (dev.Activate(ref meter, CLSCTX_ALL, IntPtr.Zero, out obj) == 0) row.Meter = (IAudioMeterInformation)obj;
+                if (dev.Activate(ref meter, CLSCTX_ALL, IntPtr.Zero, out obj) == S_OK) row.Meter = (IAudioMeterInformation)obj;
                 Guid vol = Core.IID_Volume;
-                if (dev.Activate(ref vol, CLSCTX_ALL, IntPtr.Zero, out obj) == 0) row.Vol = (IAudioEndpointVolume)obj;
+                if (dev.Activate(ref vol, CLSCTX_ALL, IntPtr.Zero, out obj) == S_OK) row.Vol = (IAudioEndpointVolume)obj;
                 if (row.Info.Flow == EData.Capture)
                 {
                     // Entrées : niveau mesuré par capture, désactivable par l'interrupteur du haut
@@ -939,10 +939,10 @@ namespace CrazySound
                 if (dlg.Restore)
                 {
                     // Retour au nom d'origine : Windows d'abord, puis on oublie l'alias
-                    int w = (string.IsNullOrEmpty(orig) || orig == d.Desc) ? 0 : Core.SetDesc(d.Id, orig);
+                    int hr = (string.IsNullOrEmpty(orig) || orig == d.Desc) ? S_OK : Core.SetDesc(d.Id, orig);
                     Aliases.Map.Remove(d.Id);
                     Aliases.Save();
-                    SetStatus(w == S_OK ? "Nom d'origine rétabli : " + orig : "Alias supprimé, mais Windows refuse de rétablir le nom : " + Core.Hr(w), w != S_OK);
+                    SetStatus(hr == S_OK ? "Nom d'origine rétabli : " + orig : "Alias supprimé, mais Windows refuse de rétablir le nom : " + Core.Hr(hr), hr != S_OK);
                 }
                 else
                 {
@@ -1021,7 +1021,7 @@ namespace CrazySound
             sb.AppendLine("Ce qui se passe :");
             sb.AppendLine();
             sb.AppendLine();
-            sb.AppendLine("--- relevé automatique CrazySound " + "0.6" + " ---");
+            sb.AppendLine("--- relevé automatique CrazySound 0.6 ---");
             sb.AppendLine("Machine : " + (CsServer.Pseudo != "" ? CsServer.Pseudo + " (" + CsServer.PcName + ")" : CsServer.PcName) + " · " + CsServer.Model + " · " + CsServer.Os);
             sb.AppendLine((d.Flow == EData.Render ? "Sortie" : "Entrée") + " : " + d.Display + (d.Display != d.Name ? " (nom Windows : " + d.Name + ")" : ""));
             sb.AppendLine("Carte : " + d.Adapter + " · format : " + d.Format + " · état : " + StateName(d.State) + (d.IsDefault ? " · par défaut" : "") + (d.IsComm ? " · communications" : ""));
