@@ -295,7 +295,7 @@ namespace CrazySound {
 
             // Barre d'action : test sortie (mono/stéréo) et consommation micro (G+D / stéréo / G / D)
             if (HasTest) {
-                if (Playing != null) DrawBtn(g, rStop, Playing == "music" ? "Stop" : "Stop", true, true, 12, hover == rStop);
+                if (Playing != null) DrawBtn(g, rStop, "Stop", true, true, 12, hover == rStop);
                 else { DrawBtn(g, rTest, "Test", true, false, 9, hover == rTest); DrawBtn(g, rMusic, "", true, false, 13, hover == rMusic); }
             }
             if (on && Info.Flow == EData.Capture) DrawBtn(g, rMode, DeviceView.ModeLabel(InputMode, OneSide), true, false, -1, hover == rMode);
@@ -312,7 +312,7 @@ namespace CrazySound {
                 DrawSlider(g, rEPan, q.Mode == "st" ? "BALANCE MIX" : "PAN MIX", PanTxt(ep), (ep + 1f) / 2f, 0.5f,
                     hover == rEPan || dragEPan, true);
             }
-            // Balance Windows (rAudioEndpointVolume) — pas du pan MixEngine
+            // Balance Windows (IAudioEndpointVolume) — pas du pan MixEngine
             if (on && PanOk && Sub != 1) DrawPan(g);
 
             // A negative volume means no reading, so a vertical status label takes the fader's
@@ -484,9 +484,8 @@ namespace CrazySound {
                     g.DrawLine(tk, cx + 16, y, major ? cx + 24 : cx + 20, y);
                 }
             float[] ticks = new float[] { 1f, 0.75f, 0.5f, 0.25f, 0f };
-            foreach (float i in ticks) {
-                float ti = i;
-                Theme.Draw(g, ((int)(ti * 100)).ToString(), fScale, new Rectangle(6, (int)KnobY(ti) - 7, 28, 14), Theme.Faint,
+            foreach (float t in ticks) {
+                Theme.Draw(g, ((int)(t * 100)).ToString(), fScale, new Rectangle(6, (int)KnobY(t) - 7, 28, 14), Theme.Faint,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.NoPadding);
             }
 

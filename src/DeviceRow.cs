@@ -22,7 +22,6 @@ namespace CrazySound
             Height = 112;
             Margin = new Padding(0, 0, 8, 10);
             iconKind = Icons.ForDevice(i);
-            btn1On = true;
             if (i.State == DeviceState.Active)
             {
                 btn1 = "Par défaut";
